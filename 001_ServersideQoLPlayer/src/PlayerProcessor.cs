@@ -1,0 +1,70 @@
+using System.Collections.Generic;
+using ServersideQoL.Processors;
+using ServersideQoL.Utilities;
+
+namespace ServersideQoL.Player;
+
+// Keeps what each player has sacrificed, and gives each of its characters the status effects of those boons.
+[DependsOn<PlayerRegistryProcessor>]
+public sealed class PlayerProcessor : Processor<PlayerProcessor.PrefabInfo>
+{
+	static readonly HashSet<(PlayerID, string)> s_sacrificed = [];
+	static readonly (string Boon, int StatusEffect)[] s_boons = [("Megingjord", StatusEffects.Megingjord), ("Wishbone", StatusEffects.Wishbone), ("TornSpirit", StatusEffects.Demister)];
+
+	public static void SetSacrifiedMegingjord(PlayerID playerID, bool value) => Set(playerID, "Megingjord", value);
+	public static void SetSacrifiedCryptKey(PlayerID playerID, bool value) => Set(playerID, "CryptKey", value);
+	public static void SetSacrifiedWishbone(PlayerID playerID, bool value) => Set(playerID, "Wishbone", value);
+	public static void SetSacrifiedTornSpirit(PlayerID playerID, bool value) => Set(playerID, "TornSpirit", value);
+	public static bool HasSacrifiedMegingjord(PlayerID playerID) => s_sacrificed.Contains((playerID, "Megingjord"));
+	public static bool HasSacrifiedCryptKey(PlayerID playerID) => s_sacrificed.Contains((playerID, "CryptKey"));
+
+	static void Set(PlayerID playerID, string boon, bool value)
+	{
+		if (value)
+			s_sacrificed.Add((playerID, boon));
+		else
+			s_sacrificed.Remove((playerID, boon));
+	}
+
+	protected override ProcessResult Process(ServersideQoLZDO zdo, IReadOnlyList<Peer> peers, PrefabInfo prefabInfo)
+	{
+		var playerID = Instance<PlayerRegistryProcessor>().GetStateForPeerID(zdo.ZDO.GetOwner())!.PlayerID;
+		foreach (var (boon, statusEffect) in s_boons)
+		{
+			if (s_sacrificed.Contains((playerID, boon)))
+				zdo.RPC.Character.AddStatusEffect(statusEffect, false, 0, 0f, -1);
+		}
+		return ProcessResult.Success;
+	}
+
+	public sealed record PrefabInfo(global::Player Player) : ProcessorPrefabInfo;
+}
+
+public sealed class CryptDoorProcessor : Processor<CryptDoorProcessor.PrefabInfo>
+{
+	protected override ProcessResult Process(ServersideQoLZDO zdo, IReadOnlyList<Peer> peers, PrefabInfo prefabInfo)
+	{
+		if (Instance<PlayerRegistryProcessor>().GetStateForPeerID(zdo.ZDO.GetOwner()) is not { } owner || !PlayerProcessor.HasSacrifiedCryptKey(owner.PlayerID))
+			return ProcessResult.KeepSubscription;
+		zdo.Fields<Door>().Set(() => x => x.m_keyItem, null);
+		return ProcessResult.Success;
+	}
+
+	public sealed record PrefabInfo(Door Door) : ProcessorPrefabInfo
+	{
+		public override bool IsValid => Door.m_keyItem?.gameObject.name == "CryptKey";
+	}
+}
+
+public sealed class VagonProcessor : Processor<VagonProcessor.PrefabInfo>
+{
+	protected override ProcessResult Process(ServersideQoLZDO zdo, IReadOnlyList<Peer> peers, PrefabInfo prefabInfo)
+	{
+		var owner = Instance<PlayerRegistryProcessor>().GetStateForPeerID(zdo.ZDO.GetOwner());
+		var factor = prefabInfo.Vagon.m_itemWeightMassFactor;
+		zdo.Fields<Vagon>().Set(() => x => x.m_itemWeightMassFactor, owner is not null && PlayerProcessor.HasSacrifiedMegingjord(owner.PlayerID) ? factor / 2 : factor);
+		return ProcessResult.KeepSubscription;
+	}
+
+	public sealed record PrefabInfo(Vagon Vagon) : ProcessorPrefabInfo;
+}
