@@ -1,4 +1,4 @@
-// The host's part: BepInEx loads both plug-ins into a game server built from the stand-ins, where one player plays.
+// The host: BepInEx loads both plug-ins into a game server of stand-ins, where one player plays.
 using System;
 using System.Linq;
 using ServersideQoL.ObliteratorOfPotential;
@@ -13,25 +13,25 @@ void Frames()
 {
 	for (var i = 0; i < 3; i++)
 		bepInEx.SendMessage("Update");
-	foreach (var sign in ZDOMan.instance.GetObjects().Where(x => x.Has("text")))
-		Console.WriteLine($"  sign: {sign.Get("text", "")}");
+}
+void Burn(ZDO incinerator, params (string, int)[] items)
+{
+	Content.SetItems(incinerator, items);
+	Frames();
+	Console.WriteLine($"  sign: {ZDOMan.instance.GetObjects().Last(x => x.Has("text")).Get("text", "")}");
+	Content.Incinerate(incinerator, 1, 1001, Frames);
 }
 
-Console.WriteLine("Alice joins, puts Megingjord and the Wishbone into an incinerator and pulls the lever:");
 Content.Join(1, 1001, "Alice");
-var incinerator = Content.Create("incinerator", 1);
-Content.SetItems(incinerator, ("BeltStrength", 1), ("Wishbone", 1));
-Frames();
-Content.Incinerate(incinerator, 1, 1001, Frames);
-Console.WriteLine("An upgrade station is built at (10, 0, 5); Alice puts 3 upgrade shards, an iron and a bronze sword into");
+Console.WriteLine("Alice puts Megingjord and the Wishbone into an incinerator and pulls the lever:");
+Burn(Content.Create("incinerator", 1), ("BeltStrength", 1), ("Wishbone", 1));
 Content.Create("forge", x: 10, z: 5);
 Frames();
 var obliterator = ZDOMan.instance.GetObjects().Last(x => x.Has("Container.m_name"));
-Console.WriteLine($"  {obliterator.Get("Container.m_name", "")} at {obliterator.GetPosition()} and pulls the lever:");
 obliterator.SetOwner(1);
-Content.SetItems(obliterator, ("UpgradeShard", 3), ("SwordIron", 1), ("SwordBronze", 1));
-Frames();
-Content.Incinerate(obliterator, 1, 1001, Frames);
+Console.WriteLine($"An upgrade station at (10, 0, 5) gets the {obliterator.Get("Container.m_name", "")} at {obliterator.GetPosition()}.");
+Console.WriteLine("Alice puts 3 upgrade shards, an iron and a bronze sword into it and pulls the lever:");
+Burn(obliterator, ("UpgradeShard", 3), ("SwordIron", 1), ("SwordBronze", 1));
 Console.WriteLine("The clients received:");
 foreach (var rpc in ZRoutedRpc.instance.m_sent.Where(x => x.m_methodName is "RPC_AddStatusEffect" or "ShowMessage"))
 	Console.WriteLine($"  {rpc.m_methodName} to peer {rpc.m_targetPeerID}: {rpc.m_parameters}");

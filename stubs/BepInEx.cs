@@ -1,17 +1,14 @@
 // Stand-in for BepInEx (BepInEx, BepInEx.Configuration, BepInEx.Logging): only the members this project calls.
 using System;
-using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
 
 namespace BepInEx
 {
-	public class BepInPlugin(string GUID, string Name, string Version) : Attribute
+	public class BepInPlugin : Attribute
 	{
-		public string GUID { get; } = GUID;
-		public string Name { get; } = Name;
-		public string Version { get; } = Version;
+		public BepInPlugin(string GUID, string Name, string Version) { }
 	}
 
 	public abstract class BaseUnityPlugin : MonoBehaviour
@@ -19,7 +16,7 @@ namespace BepInEx
 		public ConfigFile Config { get; } = new();
 		protected ManualLogSource Logger { get; }
 
-		protected BaseUnityPlugin() => Logger = new(GetType().GetCustomAttribute<BepInPlugin>()!.Name);
+		protected BaseUnityPlugin() => Logger = new(GetType().Name);
 	}
 }
 

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using UnityEngine;
 
 public static class StringExtensionMethods
@@ -75,13 +74,7 @@ public class ZRoutedRpc
 		Routing?.Invoke(m_sent[^1]);
 	}
 
-	public class RoutedRPCData
-	{
-		public long m_senderPeerID, m_targetPeerID;
-		public ZDO? m_targetZDO;
-		public string m_methodName = "";
-		public ZPackage m_parameters = new();
-	}
+	public class RoutedRPCData { public long m_senderPeerID, m_targetPeerID; public ZDO? m_targetZDO; public string m_methodName = ""; public ZPackage m_parameters = new(); }
 }
 
 public class ZNetScene
@@ -108,7 +101,7 @@ public class CraftingStation : MonoBehaviour { public bool m_upgrader; }
 public class Container : MonoBehaviour { public string m_name = ""; }
 public class Door : MonoBehaviour { public ItemDrop? m_keyItem; }
 public class Vagon : MonoBehaviour { public float m_itemWeightMassFactor; }
-public class Skills { public enum SkillType { None, Swords } }
+public class Skills { public enum SkillType { None } }
 public class MessageHud { public enum MessageType { Center = 2 } }
 public class HitData { public struct DamageTypes { public float m_slash; public readonly float GetTotalDamage() => m_slash; } }
 
@@ -157,7 +150,7 @@ public class Localization
 	readonly Dictionary<string, string> _words = [];
 
 	public void AddWord(string key, string word) => _words[key] = word;
-	public string Localize(string text) => Regex.Replace(text, @"\$(\w+)", x => _words.GetValueOrDefault(x.Groups[1].Value, x.Value));
+	public string Localize(string text) => _words.Aggregate(text, (current, word) => current.Replace("$" + word.Key, word.Value));
 }
 
 public static class Content
@@ -165,15 +158,14 @@ public static class Content
 	public static void Load()
 	{
 		(ZNet.instance, ZDOMan.instance, ZRoutedRpc.instance, ZNetScene.instance, ObjectDB.instance, Localization.instance) = (new(), new(), new(), new(), new(), new());
-		foreach (var (name, word, damage) in new[] { ("UpgradeShard", "Upgrade shard", 0), ("BeltStrength", "Megingjord", 0), ("CryptKey", "Crypt key", 0),
-			("Wishbone", "Wishbone", 0), ("YagluthDrop", "Torn spirit", 0), ("SwordBronze", "Bronze sword", 20), ("SwordIron", "Iron sword", 35) })
+		foreach (var (name, damage) in new[] { ("UpgradeShard", 0), ("BeltStrength", 0), ("CryptKey", 0), ("Wishbone", 0), ("YagluthDrop", 0), ("SwordBronze", 20), ("SwordIron", 35) })
 		{
 			var item = new GameObject(name).AddComponent<ItemDrop>();
 			var shared = item.m_itemData.m_shared;
-			(item.m_itemData.m_dropPrefab, shared.m_name) = (item.gameObject, word);
+			(item.m_itemData.m_dropPrefab, shared.m_name) = (item.gameObject, name);
 			if (damage > 0)
 			{
-				(shared.m_itemType, shared.m_skillType, shared.m_damages.m_slash, shared.m_damagesPerLevel.m_slash) = (ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, damage, 6);
+				(shared.m_itemType, shared.m_damages.m_slash, shared.m_damagesPerLevel.m_slash) = (ItemDrop.ItemData.ItemType.OneHandedWeapon, damage, 6);
 				ObjectDB.instance.m_recipes.Add(new() { m_item = item, m_resources = [new() { m_resItem = ObjectDB.instance.m_items[0], m_upgraderResource = true }] });
 			}
 			ObjectDB.instance.m_items.Add(item);
@@ -186,7 +178,6 @@ public static class Content
 		incinerator.AddComponent<PieceTable>();
 		Localization.instance.AddWord("piece_incinerator", "Obliterator");
 		Prefab("forge").AddComponent<CraftingStation>().m_upgrader = true;
-		Prefab("sign");
 		Prefab("crypt_door").AddComponent<Door>().m_keyItem = ObjectDB.instance.GetItemPrefab("CryptKey");
 		Prefab("Cart").AddComponent<Vagon>().m_itemWeightMassFactor = 1.5f;
 	}

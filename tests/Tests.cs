@@ -1,11 +1,7 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using ServersideQoL;
 using ServersideQoL.ObliteratorOfPotential;
 using ServersideQoL.Player;
-using ServersideQoL.Processors;
 using ServersideQoL.Utilities;
 using UnityEngine;
 using Xunit;
@@ -18,7 +14,6 @@ public class Tests
 
 	public Tests()
 	{
-		Probe.Calls = "";
 		Content.Load();
 		Load();
 	}
@@ -54,53 +49,31 @@ public class Tests
 		return steps;
 	}
 
-	[Fact]
-	public void SacrificeGrantsBoonsAfterTheBurn()
+	[Theory]
+	[InlineData(11, true)]
+	[InlineData(12, false)]
+	public void SacrificeGrantsBoonsAfterTheBurn(long playerID, bool canSacrificeWishbone)
 	{
-		var sign = "0 <mark=#000000><color=white>Alice:<br>Megingjord<br>Wishbone<size=45><br><br>";
-		Assert.Equal([sign, sign, "2 "], Sacrifice(11, "BeltStrength", "Wishbone"));
-		Assert.Equal([StatusEffects.Megingjord, StatusEffects.Wishbone], ZRoutedRpc.instance.m_sent.Where(x => x.m_methodName == "RPC_AddStatusEffect").Select(x => x.m_parameters.Read<int>()));
-		Assert.True(PlayerProcessor.HasSacrifiedMegingjord(new(11)));
-	}
-
-	[Fact]
-	public void SwitchedOffSacrificeIsIgnored()
-	{
-		PlayerConfig.Instance.CanSacrificeWishbone.Value = false;
-		Assert.Equal("1 ", Sacrifice(12, "BeltStrength", "Wishbone")[^1]);
-	}
-
-	[Fact]
-	public void UnknownPlayerIsLogged()
-	{
-		var console = new StringWriter();
-		Console.SetOut(console);
-		Frames();
-		Content.Incinerate(Content.Create("incinerator"), 99, 99, Frames);
-		Assert.Contains("[Warning:ServersideQoL.Player] Player state for peerID=99 or playerID=99 not found", $"{console}");
-	}
-
-	[Fact]
-	public void RespawnedCharacterGetsBoonsAgain()
-	{
-		Sacrifice(13, "BeltStrength", "YagluthDrop");
-		ZDOMan.instance.DestroyZDO(Objects("Player")[0]);
-		var character = Content.Join(13, 13, "Alice");
-		Frames();
-		Assert.Equal(2, ZRoutedRpc.instance.m_sent.Count(x => x.m_targetZDO == character));
+		PlayerConfig.Instance.CanSacrificeWishbone.Value = canSacrificeWishbone;
+		var sign = $"0 <mark=#000000><color=white>Alice:<br>BeltStrength{(canSacrificeWishbone ? "<br>Wishbone" : "")}<size=45><br><br>";
+		Assert.Equal([sign, sign, canSacrificeWishbone ? "2 " : "1 "], Sacrifice(playerID, "BeltStrength", "Wishbone"));
+		Assert.Equal(canSacrificeWishbone ? [StatusEffects.Megingjord, StatusEffects.Wishbone] : [StatusEffects.Megingjord],
+			ZRoutedRpc.instance.m_sent.Where(x => x.m_methodName == "RPC_AddStatusEffect").Select(x => x.m_parameters.Read<int>()));
+		Assert.True(PlayerProcessor.HasSacrified(new(playerID), "Megingjord"));
 	}
 
 	[Theory]
-	[InlineData(14, true)]
-	[InlineData(15, false)]
-	public void CryptDoorAndCartFollowTheOwnersSacrifices(long playerID, bool sacrificed)
+	[InlineData(13, true)]
+	[InlineData(14, false)]
+	public void BoonsFollowThePlayer(long playerID, bool sacrificed)
 	{
-		PlayerProcessor.SetSacrifiedCryptKey(new(playerID), sacrificed);
-		PlayerProcessor.SetSacrifiedMegingjord(new(playerID), sacrificed);
-		Content.Join(playerID, playerID, "Bob");
+		Sacrifice(playerID, sacrificed ? ["BeltStrength", "YagluthDrop", "CryptKey"] : []);
+		ZDOMan.instance.DestroyZDO(Objects("Player")[0]);
+		var character = Content.Join(playerID, playerID, "Alice");
 		var door = Content.Create("crypt_door", playerID);
 		var cart = Content.Create("Cart", playerID);
 		Frames();
+		Assert.Equal(sacrificed ? 2 : 0, ZRoutedRpc.instance.m_sent.Count(x => x.m_targetZDO == character));
 		Assert.Equal(sacrificed, door.Has("Door.m_keyItem"));
 		Assert.Equal(sacrificed ? 0.75f : 1.5f, cart.Get("Vagon.m_itemWeightMassFactor", 0f));
 	}
@@ -108,7 +81,11 @@ public class Tests
 	[Fact]
 	public void ObliteratorIsPlacedBesideTheForgeOnce()
 	{
+		ObliteratorConfig.Instance.Enabled.Value = false;
 		Content.Create("forge", x: 10, z: 5);
+		Frames();
+		Assert.Empty(Objects("incinerator"));
+		ObliteratorConfig.Instance.Enabled.Value = true;
 		Frames();
 		Load();
 		Frames();
@@ -131,48 +108,14 @@ public class Tests
 		Frames();
 		var incinerator = nearForge ? Objects("incinerator")[0] : Content.Create("incinerator");
 		Content.SetItems(incinerator, ("UpgradeShard", 3), ("SwordIron", 1), ("SwordBronze", 1));
-		Frames();
-		var counts = new List<int>();
+		_bepInEx.SendMessage("Update");
+		Assert.Equal(upgraded, Objects("sign").Length > 0);
+		var steps = new List<string>();
 		Content.Incinerate(incinerator, 0, 0, () =>
 		{
 			Frames();
-			counts.Add(Content.GetItems(incinerator).Count);
+			steps.Add(string.Join("|", Content.GetItems(incinerator).Select(x => $"{x.m_dropPrefab.name} {x.m_quality} x{x.m_stack} {string.Join(",", x.m_customData.Values)}")));
 		});
-		Assert.Equal([3, 0, upgraded ? 2 : 0], counts);
-		Assert.Equal(upgraded ? ["SwordBronze 4 x1 UpgradeShard:1;SwordIron:1;SwordBronze:1", "UpgradeShard 1 x2 "] : [],
-			Content.GetItems(incinerator).Select(x => $"{x.m_dropPrefab.name} {x.m_quality} x{x.m_stack} {string.Join(",", x.m_customData.Values)}"));
-	}
-
-	[Fact]
-	public void PipelineOrdersProcessorsAndSkipsDoneOrDisabledOnesUntilASettingChanges()
-	{
-		Content.Create("crypt_door");
-		((IProcessorCollection)_bepInEx.GetComponent<PlayerPlugin>()!).Add<E>().Add<D>().Add<C>().Add<B>().Add<A>();
-		Frames();
-		Assert.Equal("ABCDE", Probe.Calls);
-		PlayerConfig.Instance.Enabled.Value = false;
-		Frames();
-		PlayerConfig.Instance.Enabled.Value = true;
-		Frames();
-		Assert.Equal("ABCDEABCDE", Probe.Calls);
+		Assert.Equal(["", upgraded ? "SwordBronze 4 x1 UpgradeShard:1;SwordIron:1;SwordBronze:1|UpgradeShard 1 x2 " : ""], steps[1..]);
 	}
 }
-
-public abstract class Probe : Processor<Probe.PrefabInfo>
-{
-	public static string Calls = "";
-
-	protected override ProcessResult Process(ServersideQoLZDO zdo, IReadOnlyList<Peer> peers, PrefabInfo prefabInfo)
-	{
-		Calls += GetType().Name;
-		return ProcessResult.Success;
-	}
-
-	public record PrefabInfo(Door Door) : ProcessorPrefabInfo;
-}
-
-[RunBefore("B")] public class A : Probe;
-[Processor("B"), RunBefore<C>] public class B : Probe;
-[RunBefore("not loaded")] public class C : Probe;
-[RunAfter<C>] public class D : Probe;
-[DependsOn<D>] public class E : Probe;

@@ -20,7 +20,7 @@ public abstract class Processor
 	const string PlacedByKey = "SQoL:PlacedBy";
 	static readonly List<Processor> s_processors = [];
 	static Component? s_driver;
-	static bool s_initialized;
+	internal static bool Initialized;
 
 	readonly HashSet<ServersideQoLZDO> _unsubscribed = [];
 	ConfigEntry<bool>? _enabled;
@@ -53,19 +53,17 @@ public abstract class Processor
 			s_processors.Clear();
 			s_processors.AddRange([new PlayerRegistryProcessor(), new ContainerRegistryProcessor(), new IncineratorRegistryProcessor()]);
 		}
-		(processor._enabled, processor.Logger, s_initialized) = (enabled, logger, false);
+		(processor._enabled, processor.Logger, Initialized) = (enabled, logger, false);
 		s_processors.Add(processor);
 	}
-
-	internal static void Reinitialize() => s_initialized = false;
 
 	internal static void Update(Component plugin)
 	{
 		if (plugin != s_driver)
 			return;
-		if (!s_initialized)
+		if (!Initialized)
 		{
-			s_initialized = true;
+			Initialized = true;
 			Sort();
 			ZDOMan.instance.m_onZDODestroyed -= ServersideQoLZDO.OnDestroyed;
 			ZDOMan.instance.m_onZDODestroyed += ServersideQoLZDO.OnDestroyed;
@@ -110,20 +108,15 @@ public abstract class Processor<TPrefabInfo> : Processor where TPrefabInfo : Pro
 	private protected sealed override ProcessResult? Process(ServersideQoLZDO zdo, IReadOnlyList<Peer> peers)
 		=> GetProcessorPrefabInfo(zdo) is { } prefabInfo ? Process(zdo, peers, prefabInfo) : null;
 
-	// Built once per prefab: a positional record gets the prefab's components, and is not valid when one is missing.
+	// A positional record gets the prefab's components; without one it is not valid.
 	protected TPrefabInfo? GetProcessorPrefabInfo(ServersideQoLZDO zdo)
 	{
 		var hash = zdo.ZDO.GetPrefab();
 		if (_prefabInfos.TryGetValue(hash, out var prefabInfo))
 			return prefabInfo;
-		var prefab = ZNetScene.instance.GetPrefab(hash);
 		var constructor = typeof(TPrefabInfo).GetConstructors()[0];
-		var components = constructor.GetParameters().Select(x => prefab?.GetComponent(x.ParameterType)).ToArray();
-		if (prefab is not null && !components.Contains(null))
-		{
-			prefabInfo = (TPrefabInfo)constructor.Invoke(components);
-			prefabInfo.PrefabInfo = prefab;
-		}
+		if (ZNetScene.instance.GetPrefab(hash) is { } prefab && constructor.GetParameters().Select(x => prefab.GetComponent(x.ParameterType)).ToArray() is var components && !components.Contains(null))
+			(prefabInfo = (TPrefabInfo)constructor.Invoke(components)).PrefabInfo = prefab;
 		return _prefabInfos[hash] = prefabInfo?.IsValid == true ? prefabInfo : null;
 	}
 }
@@ -133,7 +126,7 @@ public sealed class ProcessorAttribute(string id) : Attribute
 	public string Id => id;
 }
 
-// Orders a processor before or after the processors of a type, or the one with an id (none when it is not loaded).
+// Before or after the processors of a type, or the one with an id if it is loaded.
 public abstract class OrderAttribute(bool before, Type? type, string? id = null) : Attribute
 {
 	internal bool Before => before;

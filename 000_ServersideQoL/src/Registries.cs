@@ -4,12 +4,11 @@ using ServersideQoL.Utilities;
 
 namespace ServersideQoL.Processors;
 
-public sealed class PlayerState(ServersideQoLZDO zdo)
+public sealed record PlayerState(ServersideQoLZDO ZDO)
 {
-	public ServersideQoLZDO ZDO => zdo;
-	public PlayerID PlayerID => new(zdo.ZDO.Get("playerID", 0L));
-	public string PlayerName => zdo.ZDO.Get("playerName", "");
-	public Peer Owner => new(zdo.ZDO.GetOwner());
+	public PlayerID PlayerID => new(ZDO.ZDO.Get("playerID", 0L));
+	public string PlayerName => ZDO.ZDO.Get("playerName", "");
+	public Peer Owner => new(ZDO.ZDO.GetOwner());
 }
 
 public sealed class PlayerRegistryProcessor : Processor<PlayerRegistryProcessor.PrefabInfo>
@@ -52,7 +51,7 @@ public sealed class ContainerRegistryProcessor : Processor<ContainerRegistryProc
 	public sealed record PrefabInfo(Container Container) : ProcessorPrefabInfo;
 }
 
-// Processors that run before it reserve an incinerator's items and add results, which are put back after the burn.
+// Processors running before it reserve items and add results, put in after the burn.
 public sealed class IncineratorRegistryProcessor : Processor<IncineratorRegistryProcessor.PrefabInfo>
 {
 	State _current = null!;
@@ -77,8 +76,8 @@ public sealed class IncineratorRegistryProcessor : Processor<IncineratorRegistry
 		if (zdo.IncineratorState is not { } state)
 			return ProcessResult.KeepSubscription;
 		if (!state.Frozen)
-			state.Pending = [.. state.Results];
-		state.Results.Clear();
+			state.Pending = state.Results;
+		state.Results = [];
 		state.Reserved.Clear();
 		var shown = string.Join("<br>", state.Pending.Where(x => x.Visualize).Select(x => $"{Localization.instance.Localize(x.Item.m_shared.m_name)} ({x.Item.m_quality}) x{x.Item.m_stack}"));
 		if (shown != "")
@@ -121,8 +120,7 @@ public sealed class IncineratorRegistryProcessor : Processor<IncineratorRegistry
 	internal sealed class State
 	{
 		public readonly HashSet<ItemDrop.ItemData> Reserved = [];
-		public readonly List<(ItemDrop.ItemData Item, bool Visualize)> Results = [];
-		public List<(ItemDrop.ItemData Item, bool Visualize)> Pending = [];
+		public List<(ItemDrop.ItemData Item, bool Visualize)> Results = [], Pending = [];
 		public bool Frozen;
 		public ServersideQoLZDO? Sign;
 	}

@@ -11,8 +11,7 @@ public interface IProcessorCollection
 	IProcessorCollection Add<T>() where T : Processor, new();
 }
 
-public abstract class ServersideQoLPluginBase<TPlugin, TConfig> : BaseUnityPlugin, IProcessorCollection
-	where TPlugin : ServersideQoLPluginBase<TPlugin, TConfig> where TConfig : ConfigBase<TConfig>
+public abstract class ServersideQoLPluginBase<TPlugin, TConfig> : BaseUnityPlugin, IProcessorCollection where TConfig : ConfigBase<TConfig>
 {
 	protected abstract TConfig CreateConfigSingleton(ConfigFile configFile, Logger logger);
 	protected abstract void RegisterProcessors(IProcessorCollection processors);
@@ -21,7 +20,7 @@ public abstract class ServersideQoLPluginBase<TPlugin, TConfig> : BaseUnityPlugi
 	{
 		ConfigBase<TConfig>.Instance = CreateConfigSingleton(Config, new(Logger));
 		RegisterProcessors(this);
-		Config.SettingChanged += (_, _) => Processor.Reinitialize();
+		Config.SettingChanged += (_, _) => Processor.Initialized = false;
 	}
 
 	void Update() => Processor.Update(this);

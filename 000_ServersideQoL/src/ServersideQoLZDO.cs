@@ -4,7 +4,6 @@ using System.Linq.Expressions;
 
 namespace ServersideQoL;
 
-// One instance per game object, the same every time.
 public sealed class ServersideQoLZDO
 {
 	static readonly Dictionary<ZDO, ServersideQoLZDO> s_instances = [];
@@ -82,7 +81,7 @@ public static class RPC
 
 		static Intercept() => ZRoutedRpc.Routing += OnRouted;
 
-		// The handler takes (ServersideQoLZDO) or (ServersideQoLZDO, ZRoutedRpc.RoutedRPCData, PlayerID).
+		// Handlers take (ServersideQoLZDO) or (ServersideQoLZDO, RoutedRPCData, PlayerID).
 		public static void UpdateInterception(string name, Delegate handler, bool enabled)
 		{
 			Handlers.Remove((name, handler));

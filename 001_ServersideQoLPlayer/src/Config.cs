@@ -22,8 +22,8 @@ public sealed class Config : ConfigBase<Config>
 	public ConfigEntry<Messages> Localization { get; }
 
 	public sealed record Messages(
-		string SacrificedMegingjord = "Megingjord's strength is yours for good",
-		string SacrificedCryptKey = "Crypt doors open for you without a key",
-		string SacrificedWishbone = "The Wishbone's sense is yours for good",
-		string SacrificedTornSpirit = "The Demister's wisp is yours for good");
+		string SacrificedMegingjord = "Megingjord's strength stays with you",
+		string SacrificedCryptKey = "Crypt doors open for you",
+		string SacrificedWishbone = "The Wishbone's sense stays with you",
+		string SacrificedTornSpirit = "The Demister's wisp stays with you");
 }

@@ -4,7 +4,6 @@ using ServersideQoL.Utilities;
 
 namespace ServersideQoL.Player;
 
-// Keeps what each player has sacrificed, and gives each of its characters the status effects of those boons.
 [DependsOn<PlayerRegistryProcessor>]
 public sealed class PlayerProcessor : Processor<PlayerProcessor.PrefabInfo>
 {
@@ -15,23 +14,17 @@ public sealed class PlayerProcessor : Processor<PlayerProcessor.PrefabInfo>
 	public static void SetSacrifiedCryptKey(PlayerID playerID, bool value) => Set(playerID, "CryptKey", value);
 	public static void SetSacrifiedWishbone(PlayerID playerID, bool value) => Set(playerID, "Wishbone", value);
 	public static void SetSacrifiedTornSpirit(PlayerID playerID, bool value) => Set(playerID, "TornSpirit", value);
-	public static bool HasSacrifiedMegingjord(PlayerID playerID) => s_sacrificed.Contains((playerID, "Megingjord"));
-	public static bool HasSacrifiedCryptKey(PlayerID playerID) => s_sacrificed.Contains((playerID, "CryptKey"));
+	public static bool HasSacrified(PlayerID playerID, string boon) => s_sacrificed.Contains((playerID, boon));
+	internal static bool OwnerHasSacrified(ServersideQoLZDO zdo, string boon)
+		=> Instance<PlayerRegistryProcessor>().GetStateForPeerID(zdo.ZDO.GetOwner()) is { } owner && HasSacrified(owner.PlayerID, boon);
 
-	static void Set(PlayerID playerID, string boon, bool value)
-	{
-		if (value)
-			s_sacrificed.Add((playerID, boon));
-		else
-			s_sacrificed.Remove((playerID, boon));
-	}
+	static void Set(PlayerID playerID, string boon, bool value) => _ = value ? s_sacrificed.Add((playerID, boon)) : s_sacrificed.Remove((playerID, boon));
 
 	protected override ProcessResult Process(ServersideQoLZDO zdo, IReadOnlyList<Peer> peers, PrefabInfo prefabInfo)
 	{
-		var playerID = Instance<PlayerRegistryProcessor>().GetStateForPeerID(zdo.ZDO.GetOwner())!.PlayerID;
 		foreach (var (boon, statusEffect) in s_boons)
 		{
-			if (s_sacrificed.Contains((playerID, boon)))
+			if (OwnerHasSacrified(zdo, boon))
 				zdo.RPC.Character.AddStatusEffect(statusEffect, false, 0, 0f, -1);
 		}
 		return ProcessResult.Success;
@@ -44,7 +37,7 @@ public sealed class CryptDoorProcessor : Processor<CryptDoorProcessor.PrefabInfo
 {
 	protected override ProcessResult Process(ServersideQoLZDO zdo, IReadOnlyList<Peer> peers, PrefabInfo prefabInfo)
 	{
-		if (Instance<PlayerRegistryProcessor>().GetStateForPeerID(zdo.ZDO.GetOwner()) is not { } owner || !PlayerProcessor.HasSacrifiedCryptKey(owner.PlayerID))
+		if (!PlayerProcessor.OwnerHasSacrified(zdo, "CryptKey"))
 			return ProcessResult.KeepSubscription;
 		zdo.Fields<Door>().Set(() => x => x.m_keyItem, null);
 		return ProcessResult.Success;
@@ -60,9 +53,8 @@ public sealed class VagonProcessor : Processor<VagonProcessor.PrefabInfo>
 {
 	protected override ProcessResult Process(ServersideQoLZDO zdo, IReadOnlyList<Peer> peers, PrefabInfo prefabInfo)
 	{
-		var owner = Instance<PlayerRegistryProcessor>().GetStateForPeerID(zdo.ZDO.GetOwner());
 		var factor = prefabInfo.Vagon.m_itemWeightMassFactor;
-		zdo.Fields<Vagon>().Set(() => x => x.m_itemWeightMassFactor, owner is not null && PlayerProcessor.HasSacrifiedMegingjord(owner.PlayerID) ? factor / 2 : factor);
+		zdo.Fields<Vagon>().Set(() => x => x.m_itemWeightMassFactor, PlayerProcessor.OwnerHasSacrified(zdo, "Megingjord") ? factor / 2 : factor);
 		return ProcessResult.KeepSubscription;
 	}
 
