@@ -23,14 +23,14 @@ void Burn(ZDO incinerator, params (string, int)[] items)
 }
 
 Content.Join(1, 1001, "Alice");
-Console.WriteLine("Alice puts Megingjord and the Wishbone into an incinerator and pulls the lever:");
+Console.WriteLine("Alice puts Megingjord and the Wishbone in an incinerator and pulls the lever:");
 Burn(Content.Create("incinerator", 1), ("BeltStrength", 1), ("Wishbone", 1));
 Content.Create("forge", x: 10, z: 5);
 Frames();
 var obliterator = ZDOMan.instance.GetObjects().Last(x => x.Has("Container.m_name"));
 obliterator.SetOwner(1);
 Console.WriteLine($"An upgrade station at (10, 0, 5) gets the {obliterator.Get("Container.m_name", "")} at {obliterator.GetPosition()}.");
-Console.WriteLine("Alice puts 3 upgrade shards, an iron and a bronze sword into it and pulls the lever:");
+Console.WriteLine("Alice puts 3 upgrade shards, an iron and a bronze sword in and pulls the lever:");
 Burn(obliterator, ("UpgradeShard", 3), ("SwordIron", 1), ("SwordBronze", 1));
 Console.WriteLine("The clients received:");
 foreach (var rpc in ZRoutedRpc.instance.m_sent.Where(x => x.m_methodName is "RPC_AddStatusEffect" or "ShowMessage"))

@@ -33,15 +33,7 @@ namespace BepInEx.Configuration
 	{
 		T _value = defaultValue;
 
-		public T Value
-		{
-			get => _value;
-			set
-			{
-				_value = value;
-				file.OnSettingChanged();
-			}
-		}
+		public T Value { get => _value; set { _value = value; file.OnSettingChanged(); } }
 	}
 }
 

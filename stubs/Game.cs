@@ -221,7 +221,7 @@ public static class Content
 		container.Set("items", package);
 	}
 
-	// The owner's part of a burn, with frames between its steps.
+	// The incinerator owner's part of a burn.
 	public static void Incinerate(ZDO incinerator, long peerID, long playerID, Action frames)
 	{
 		ZRoutedRpc.instance.RouteRPC(peerID, incinerator, "RPC_RequestIncinerate", playerID);

@@ -33,7 +33,7 @@ public class Tests
 
 	static ZDO[] Objects(string prefab) => ZDOMan.instance.GetObjects().Where(x => x.GetPrefab() == prefab.GetStableHashCode()).ToArray();
 
-	// After each step of the burn: the messages sent and the signs shown.
+	// Messages sent and signs shown after each step of the burn.
 	List<string> Sacrifice(long playerID, params string[] items)
 	{
 		Content.Join(playerID, playerID, "Alice");
@@ -59,7 +59,6 @@ public class Tests
 		Assert.Equal([sign, sign, canSacrificeWishbone ? "2 " : "1 "], Sacrifice(playerID, "BeltStrength", "Wishbone"));
 		Assert.Equal(canSacrificeWishbone ? [StatusEffects.Megingjord, StatusEffects.Wishbone] : [StatusEffects.Megingjord],
 			ZRoutedRpc.instance.m_sent.Where(x => x.m_methodName == "RPC_AddStatusEffect").Select(x => x.m_parameters.Read<int>()));
-		Assert.True(PlayerProcessor.HasSacrified(new(playerID), "Megingjord"));
 	}
 
 	[Theory]

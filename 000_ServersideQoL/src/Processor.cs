@@ -43,7 +43,7 @@ public abstract class Processor
 		return ServersideQoLZDO.Get(zdo);
 	}
 
-	// The plug-ins on one host share one pipeline, with the framework's registries.
+	// One pipeline for the plug-ins on a host, with the framework's registries.
 	internal static void Register(Component plugin, Processor processor, ConfigEntry<bool>? enabled, Logger logger)
 	{
 		if (s_driver?.gameObject != plugin.gameObject)

@@ -64,6 +64,8 @@ public sealed class IncineratorRegistryProcessor : Processor<IncineratorRegistry
 
 	public IEnumerable<ItemDrop.ItemData> GetAvailableItems(ServersideQoLZDO zdo)
 	{
+		if (zdo.IncineratorState is null)
+			zdo.Destroyed += RemoveState;
 		var state = _current = zdo.IncineratorState ??= new();
 		return GetInventory(zdo).Items.Where(x => !state.Reserved.Contains(x));
 	}
@@ -92,6 +94,14 @@ public sealed class IncineratorRegistryProcessor : Processor<IncineratorRegistry
 
 	Inventory GetInventory(ServersideQoLZDO zdo) => Instance<ContainerRegistryProcessor>().GetState(zdo, GetProcessorPrefabInfo(zdo)!.Container).GetInventory();
 
+	void RemoveState(ServersideQoLZDO zdo)
+	{
+		zdo.Destroyed -= RemoveState;
+		if (zdo.IncineratorState?.Sign is { } sign)
+			DestroyObject(sign);
+		zdo.IncineratorState = null;
+	}
+
 	void RPC_AnimateLever(ServersideQoLZDO zdo)
 	{
 		if (zdo.IncineratorState is { } state)
@@ -103,9 +113,7 @@ public sealed class IncineratorRegistryProcessor : Processor<IncineratorRegistry
 	{
 		if (zdo.IncineratorState is not { } state)
 			return;
-		zdo.IncineratorState = null;
-		if (state.Sign is not null)
-			DestroyObject(state.Sign);
+		RemoveState(zdo);
 		if (state.Pending.Count == 0)
 			return;
 		var inventory = GetInventory(zdo);

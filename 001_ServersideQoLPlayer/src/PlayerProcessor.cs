@@ -14,9 +14,8 @@ public sealed class PlayerProcessor : Processor<PlayerProcessor.PrefabInfo>
 	public static void SetSacrifiedCryptKey(PlayerID playerID, bool value) => Set(playerID, "CryptKey", value);
 	public static void SetSacrifiedWishbone(PlayerID playerID, bool value) => Set(playerID, "Wishbone", value);
 	public static void SetSacrifiedTornSpirit(PlayerID playerID, bool value) => Set(playerID, "TornSpirit", value);
-	public static bool HasSacrified(PlayerID playerID, string boon) => s_sacrificed.Contains((playerID, boon));
 	internal static bool OwnerHasSacrified(ServersideQoLZDO zdo, string boon)
-		=> Instance<PlayerRegistryProcessor>().GetStateForPeerID(zdo.ZDO.GetOwner()) is { } owner && HasSacrified(owner.PlayerID, boon);
+		=> Instance<PlayerRegistryProcessor>().GetStateForPeerID(zdo.ZDO.GetOwner()) is { } owner && s_sacrificed.Contains((owner.PlayerID, boon));
 
 	static void Set(PlayerID playerID, string boon, bool value) => _ = value ? s_sacrificed.Add((playerID, boon)) : s_sacrificed.Remove((playerID, boon));
 
