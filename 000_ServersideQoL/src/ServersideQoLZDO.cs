@@ -46,6 +46,8 @@ public readonly struct ZDOFields<T>(ZDO zdo)
 	{
 		var body = ((LambdaExpression)field.Body).Body;
 		var key = $"{typeof(T).Name}.{((MemberExpression)(body is UnaryExpression conversion ? conversion.Operand : body)).Member.Name}";
+		if (zdo.Has(key) && Equals(zdo.Get<object?>(key, null), value))
+			return;
 		zdo.Set("HasFields", true);
 		zdo.Set($"HasFields{typeof(T).Name}", true);
 		zdo.Set(key, value);
