@@ -1,4 +1,4 @@
-// Stand-in for BepInEx (BepInEx, BepInEx.Configuration, BepInEx.Logging): only the members this project calls.
+// Stand-in for BepInEx: only the members this project calls.
 using System;
 using BepInEx.Configuration;
 using BepInEx.Logging;

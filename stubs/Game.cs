@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly (global namespace): only the members this project calls, and a small set of its content.
+// Stand-in for the game's own assembly: only the members this project calls, and a small set of its content.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -221,7 +221,6 @@ public static class Content
 		container.Set("items", package);
 	}
 
-	// The incinerator owner's part of a burn.
 	public static void Incinerate(ZDO incinerator, long peerID, long playerID, Action frames)
 	{
 		ZRoutedRpc.instance.RouteRPC(peerID, incinerator, "RPC_RequestIncinerate", playerID);

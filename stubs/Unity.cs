@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): only the members this project calls.
+// Stand-in for Unity's engine: only the members this project calls.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -33,7 +33,6 @@ public class Tests
 
 	static ZDO[] Objects(string prefab) => ZDOMan.instance.GetObjects().Where(x => x.GetPrefab() == prefab.GetStableHashCode()).ToArray();
 
-	// Messages sent and signs shown after each step of the burn.
 	List<string> Sacrifice(long playerID, params string[] items)
 	{
 		Content.Join(playerID, playerID, "Alice");
@@ -106,7 +105,7 @@ public class Tests
 		Content.Create("forge");
 		Frames();
 		var incinerator = nearForge ? Objects("incinerator")[0] : Content.Create("incinerator");
-		Content.SetItems(incinerator, ("UpgradeShard", 3), ("SwordIron", 1), ("SwordBronze", 1));
+		Content.SetItems(incinerator, ("UpgradeShard", 1), ("UpgradeShard", 3), ("SwordIron", 1), ("SwordBronze", 1), ("SwordBronze", 1), ("SwordIron", 1), ("SwordBronze", 1));
 		_bepInEx.SendMessage("Update");
 		Assert.Equal(upgraded, Objects("sign").Length > 0);
 		var steps = new List<string>();
@@ -115,6 +114,6 @@ public class Tests
 			Frames();
 			steps.Add(string.Join("|", Content.GetItems(incinerator).Select(x => $"{x.m_dropPrefab.name} {x.m_quality} x{x.m_stack} {string.Join(",", x.m_customData.Values)}")));
 		});
-		Assert.Equal(["", upgraded ? "SwordBronze 4 x1 UpgradeShard:1;SwordIron:1;SwordBronze:1|UpgradeShard 1 x2 " : ""], steps[1..]);
+		Assert.Equal(["", upgraded ? "SwordBronze 4 x1 UpgradeShard:1;SwordIron:1;SwordBronze:1|SwordBronze 4 x1 UpgradeShard:1;SwordIron:1;SwordBronze:1|UpgradeShard 1 x2 " : ""], steps[1..]);
 	}
 }

@@ -219,7 +219,7 @@ public sealed class IncineratorProcessor : Processor<IncineratorProcessor.Prefab
 
 								// An unchanged quality means nothing was gained, so no items are
 								// consumed.
-								if (upgraded is not null && upgraded.m_quality != result.m_quality)
+								if (upgraded is not null && upgraded.m_quality != result.m_quality && oldStackSize > 0)
 								{
 									upgraded.SaveIngredients(upgradeTarget, sacrificedItem, result);
 									// The material is reserved only on its first use; later uses
@@ -230,6 +230,7 @@ public sealed class IncineratorProcessor : Processor<IncineratorProcessor.Prefab
 									Instance<IncineratorRegistryProcessor>().ReserveItem(result);
 									Instance<IncineratorRegistryProcessor>().AddConversionResult(upgraded, visualize: true);
 									oldStackSize--;
+									break;
 								}
 							}
 						}
