@@ -17,24 +17,24 @@ public sealed class IncineratorProcessor : Processor<IncineratorProcessor.Prefab
 
 	protected override void Initialize()
 	{
-		_enabled = ConfigBase<Config>.Instance.CanSacrificeMegingjord.Value || ConfigBase<Config>.Instance.CanSacrificeCryptKey.Value || ConfigBase<Config>.Instance.CanSacrificeWishbone.Value || ConfigBase<Config>.Instance.CanSacrificeTornSpirit.Value;
+		_enabled = Config.Instance.CanSacrificeMegingjord.Value || Config.Instance.CanSacrificeCryptKey.Value || Config.Instance.CanSacrificeWishbone.Value || Config.Instance.CanSacrificeTornSpirit.Value;
 
 		RPC.Intercept.UpdateInterception(RPC.RpcName.Incinerator.RequestIncinerate, RPC_RequestIncinerate, _enabled);
 		RPC.Intercept.UpdateInterception(RPC.RpcName.Incinerator.AnimateLever, RPC_AnimateLever, _enabled);
 		RPC.Intercept.UpdateInterception(RPC.RpcName.Incinerator.AnimateLeverReturn, RPC_AnimateLeverReturn, _enabled);
 
 		_sacrifices.Clear();
-		if (ConfigBase<Config>.Instance.CanSacrificeMegingjord.Value)
-			_sacrifices.Add("BeltStrength", new(x => PlayerProcessor.SetSacrifiedMegingjord(x, true), StatusEffects.Megingjord, ConfigBase<Config>.Instance.Localization.Value.SacrificedMegingjord));
+		if (Config.Instance.CanSacrificeMegingjord.Value)
+			_sacrifices.Add("BeltStrength", new(x => PlayerProcessor.SetSacrifiedMegingjord(x, true), StatusEffects.Megingjord, Config.Instance.Localization.Value.SacrificedMegingjord));
 
-		if (ConfigBase<Config>.Instance.CanSacrificeCryptKey.Value)
-			_sacrifices.Add("CryptKey", new(x => PlayerProcessor.SetSacrifiedCryptKey(x, true), null, ConfigBase<Config>.Instance.Localization.Value.SacrificedCryptKey));
+		if (Config.Instance.CanSacrificeCryptKey.Value)
+			_sacrifices.Add("CryptKey", new(x => PlayerProcessor.SetSacrifiedCryptKey(x, true), null, Config.Instance.Localization.Value.SacrificedCryptKey));
 
-		if (ConfigBase<Config>.Instance.CanSacrificeWishbone.Value)
-			_sacrifices.Add("Wishbone", new(x => PlayerProcessor.SetSacrifiedWishbone(x, true), StatusEffects.Wishbone, ConfigBase<Config>.Instance.Localization.Value.SacrificedWishbone));
+		if (Config.Instance.CanSacrificeWishbone.Value)
+			_sacrifices.Add("Wishbone", new(x => PlayerProcessor.SetSacrifiedWishbone(x, true), StatusEffects.Wishbone, Config.Instance.Localization.Value.SacrificedWishbone));
 
-		if (ConfigBase<Config>.Instance.CanSacrificeTornSpirit.Value)
-			_sacrifices.Add("YagluthDrop", new(x => PlayerProcessor.SetSacrifiedTornSpirit(x, true), StatusEffects.Demister, ConfigBase<Config>.Instance.Localization.Value.SacrificedTornSpirit));
+		if (Config.Instance.CanSacrificeTornSpirit.Value)
+			_sacrifices.Add("YagluthDrop", new(x => PlayerProcessor.SetSacrifiedTornSpirit(x, true), StatusEffects.Demister, Config.Instance.Localization.Value.SacrificedTornSpirit));
 	}
 
 	protected override ProcessResult Process(ServersideQoLZDO zdo, IReadOnlyList<Peer> peers, PrefabInfo prefabInfo)
