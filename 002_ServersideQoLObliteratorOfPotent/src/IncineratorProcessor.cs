@@ -136,20 +136,20 @@ public sealed class IncineratorProcessor : Processor<IncineratorProcessor.Prefab
 			if (!ReferenceEquals(zdo, _obliteratorOfPotential) && !Config.Instance.EveryObliteratorCanUpgrade.Value)
 				return ProcessResult.Success;
 
-			foreach (var upgradeTarget in Instance<IncineratorRegistryProcessor>().GetAvailableItems(zdo))
+			foreach (var material in Instance<IncineratorRegistryProcessor>().GetAvailableItems(zdo))
 			{
-				// upgradeTarget is treated as the upgrade material: only keys of _itemsByUpgrader
-				// pass, and itemVariants holds the gear its recipes produce.
-				if (_itemsByUpgrader.TryGetValue(upgradeTarget.m_dropPrefab, out var itemVariants))
+				// Only upgrade materials are keys of _itemsByUpgrader; itemVariants holds the gear
+				// their recipes produce.
+				if (_itemsByUpgrader.TryGetValue(material.m_dropPrefab, out var itemVariants))
 				{
 					// Counts the material units left; it drops by one per upgrade and is compared
 					// to m_stack to tell whether any unit was used yet.
-					var oldStackSize = upgradeTarget.m_stack;
-					for (var i = 0; i < upgradeTarget.m_stack; i++)
+					var oldStackSize = material.m_stack;
+					for (var i = 0; i < material.m_stack; i++)
 					{
 						foreach (var sacrificedItem in Instance<IncineratorRegistryProcessor>().GetAvailableItems(zdo))
 						{
-							if (upgradeTarget == sacrificedItem || !itemVariants.Contains(sacrificedItem.m_dropPrefab))
+							if (material == sacrificedItem || !itemVariants.Contains(sacrificedItem.m_dropPrefab))
 								continue;
 
 							// Armor pieces are compared by armor alone, everything else by base
@@ -168,7 +168,7 @@ public sealed class IncineratorProcessor : Processor<IncineratorProcessor.Prefab
 							// each stat it grows in.
 							foreach (var result in Instance<IncineratorRegistryProcessor>().GetAvailableItems(zdo))
 							{
-								if (ReferenceEquals(result, upgradeTarget) || ReferenceEquals(result, sacrificedItem))
+								if (ReferenceEquals(result, material) || ReferenceEquals(result, sacrificedItem))
 									continue;
 								if (result.m_shared.m_itemType != sacrificedItem.m_shared.m_itemType)
 									continue;
@@ -221,11 +221,11 @@ public sealed class IncineratorProcessor : Processor<IncineratorProcessor.Prefab
 								// consumed.
 								if (upgraded is not null && upgraded.m_quality != result.m_quality && oldStackSize > 0)
 								{
-									upgraded.SaveIngredients(upgradeTarget, sacrificedItem, result);
+									upgraded.SaveIngredients(material, sacrificedItem, result);
 									// The material is reserved only on its first use; later uses
 									// only lower oldStackSize.
-									if (oldStackSize == upgradeTarget.m_stack)
-										Instance<IncineratorRegistryProcessor>().ReserveItem(upgradeTarget);
+									if (oldStackSize == material.m_stack)
+										Instance<IncineratorRegistryProcessor>().ReserveItem(material);
 									Instance<IncineratorRegistryProcessor>().ReserveItem(sacrificedItem);
 									Instance<IncineratorRegistryProcessor>().ReserveItem(result);
 									Instance<IncineratorRegistryProcessor>().AddConversionResult(upgraded, visualize: true);
@@ -238,9 +238,9 @@ public sealed class IncineratorProcessor : Processor<IncineratorProcessor.Prefab
 
 					// When some units were used and some remain, a copy with the remaining count
 					// is returned, so a stack of 3 used once comes back as 2.
-					if (oldStackSize > 0 && oldStackSize != upgradeTarget.m_stack)
+					if (oldStackSize > 0 && oldStackSize != material.m_stack)
 					{
-						var oldStack = upgradeTarget.Clone();
+						var oldStack = material.Clone();
 						oldStack.m_stack = oldStackSize;
 						Instance<IncineratorRegistryProcessor>().AddConversionResult(oldStack, visualize: true);
 					}
