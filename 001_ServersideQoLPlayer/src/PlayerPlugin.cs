@@ -8,7 +8,7 @@ namespace ServersideQoL.Player;
 public sealed class PlayerPlugin : ServersideQoLPluginBase<PlayerPlugin, Config>
 {
 	public const string Author = "CalneVo", PluginName = "ServersideQoL.Player", PluginGuid = Author + "." + PluginName;
-	public const string PluginVersion = "2.4.3", PluginInformationalVersion = "2.4.3";
+	public const string PluginVersion = "2.4.3", PluginInformationalVersion = PluginVersion;
 
 	DateTimeOffset BuildTimestamp { get; } = new(639284296389299142, TimeSpan.Zero);
 
